@@ -26,7 +26,7 @@ namespace Profile.Core.Vault
 
             _client = new VaultClient(vaultConfig);
 
-            var authResponse = _client.Auth.UserpassLogin(config.Username, new Vault.Model.UserpassLoginRequest(_configuration.Password), "userpass");
+            var authResponse = _client.Auth.UserpassLogin(config.Username, new global::Vault.Model.UserpassLoginRequest(_configuration.Password), "userpass");
             _client.SetToken(authResponse.ResponseAuth.ClientToken);
         }
 
@@ -63,7 +63,7 @@ namespace Profile.Core.Vault
 
             _client = new VaultClient(vClientConfig);
 
-            var authResponse = _client.Auth.UserpassLogin(_configuration.Username, new Vault.Model.UserpassLoginRequest(_configuration.Password), "userpass");
+            var authResponse = _client.Auth.UserpassLogin(_configuration.Username, new global::Vault.Model.UserpassLoginRequest(_configuration.Password), "userpass");
             _client.SetToken(authResponse.ResponseAuth.ClientToken);
         }
 
