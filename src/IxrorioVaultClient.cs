@@ -36,7 +36,7 @@ namespace Profile.Core.Vault
             if (vaultConfig == null)
             {
                 throw new Exception("Vault configuration missing from app settings file");
-            };
+            }
 
             _configuration = new IxrorioVaultConfiguration
             {

@@ -29,7 +29,7 @@ namespace Profile.Core.Vault.Extensions
             if (vaultConfig == null)
             {
                 throw new Exception("Vault configuration missing from app settings file");
-            };
+            }
 
             var configClass = new IxrorioVaultConfiguration
             {
