@@ -31,7 +31,7 @@ namespace Profile.Core.Vault.Extensions
                 throw new Exception("Vault configuration missing from app settings file");
             }
 
-            var configClass = new IxrorioVaultConfiguration
+            var configuration = new IxrorioVaultConfiguration
             {
                 Address = vaultConfig.Address,
                 Username = vaultConfig.Username,
@@ -43,22 +43,22 @@ namespace Profile.Core.Vault.Extensions
             var secrets = rootConfig.GetSection("Vault:Secrets").Get<Dictionary<string, string>>();
             if (secrets != null)
             {
-                configClass.Secrets = new Dictionary<string, string>();
+                configuration.Secrets = new Dictionary<string, string>();
 
                 foreach (var sec in secrets)
                 {
-                    configClass.Secrets[sec.Key] = sec.Value;
+                    configuration.Secrets[sec.Key] = sec.Value;
                 }
             }
 
 
-            services.AddSingleton<IIxrorioVaultConfiguration>(configClass);
+            services.AddSingleton<IIxrorioVaultConfiguration>(configuration);
 
-            var clientClass = new IxrorioVaultClient(configClass);
-            services.AddSingleton<IIxrorioVaultClient>(clientClass);
+            var client = new IxrorioVaultClient(configuration);
+            services.AddSingleton<IIxrorioVaultClient>(client);
 
 
-            vaultClientAction?.Invoke(clientClass);
+            vaultClientAction?.Invoke(client);
 
             return services;
         }
